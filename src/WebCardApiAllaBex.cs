@@ -398,6 +398,7 @@ namespace ZenriVel
                 {
                     inPara = inPara.Substring(0, inPara.Length - 1);
                 }
+                sCardNo = inPara.Substring(0, inPara.Length - 7);
             }
             else if (inType == "2")
             {

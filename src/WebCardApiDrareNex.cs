@@ -247,10 +247,9 @@ namespace ZenriVel
                     // format item.
                     sendStrMS = string.Format("{0,-2}{1,-18}{2,-32}{3,-4}{4,-4}{5,-20}{6,-10}{7,-8}{8,-14}{9,-40}{10,-20}{11,-10}{12,-20}{13,-20}{14,-1}{15,-4}"
                         , "MS", " ", tranID, "2", "1", storeId, posNo, saleNo.Substring(11,7), date1, " ", " ", operUser , "", cardNo, type, MyUtil.GenerateNonceStr().Substring(0, 4));
-                    // N2 formats in the current culture and adds group separators, so 1234.5
-                    // becomes "1,234.50" under a culture that uses commas. That is 8 characters of
-                    // the 13-character field.
-                    string stpay = string.Format("{0:N2}", dintegral);
+                    // Plain two-decimal text, as the 100002 line below, so the fixed-width
+                    // numeric field gets no group separators.
+                    string stpay = dintegral.ToString("0.00");
                     bodyStrMSTail += string.Format("{0,-20}{1,-10}{2,-13}{3,-13}{4,-10}{5,-3}{6,-20}{7,-20}{8,-20}{9,-20}{10,-10}"
                             , "100001", //券编码或类型
                             "1.000", //券的数量
@@ -474,7 +473,7 @@ namespace ZenriVel
             DBOperationCard mysql = new DBOperationCard();
             // Takes the newest tc_tranid row for the bill, so after a retry under the same bill
             // number only the latest transaction is reversed.
-            string sqlSql_qrt = string.Format("select nid, billno , cardno , tranid , trandate, flag from tc_tranid where billno = '{0}' order by nid desc limit 1 ", SqlQuote(saleNo));
+            string sqlSql_qrt = string.Format("select top 1 nid, billno , cardno , tranid , trandate, flag from tc_tranid where billno = '{0}' order by nid desc", SqlQuote(saleNo));
             DataRow dr = mysql.GetDataRow(sqlSql_qrt);
             // No row, or flag 1 (already reversed), returns the plain success result. Repeating a
             // reversal therefore sends nothing and reports success.

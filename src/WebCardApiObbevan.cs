@@ -157,7 +157,7 @@ namespace ZenriVel
                 if (cardBillNo.Length > 1 && correctFlag.Length > 0)
                     strSql = " psal_save_checkpay_webservice  '4','" + SqlText(cardNo) + "','" + SqlText(tradeNo) + "','" + SqlText(storeId) + "','8',-" + SqlNumber(operAmt) +",'"+ SqlText(operUser) +"','"+SqlText(cardBillNo)+"'," + SqlNumber(correctFlag);
                 else
-                    strSql = " pandroid_card_oper_reco  '" + SqlText(cardNo) + "','" + SqlText(tradeNo) +"','" + SqlText(storeId) +"','8',-1,-'" + SqlText(operAmt) +"','"+ SqlText(operUser) +"'";
+                    strSql = " pandroid_card_oper_reco  '" + SqlText(cardNo) + "','" + SqlText(tradeNo) +"','" + SqlText(storeId) +"','8',-1,'-" + SqlText(operAmt) +"','"+ SqlText(operUser) +"'";
                            
                 lstSQL.Add(strSql);
                 }

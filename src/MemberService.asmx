@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="MemberService.asmx.cs" Class="ZenriVel.MemberService" %>
