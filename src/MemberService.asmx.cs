@@ -160,7 +160,7 @@ namespace ZenriVel
                 }
 
                 //sInType为空而且渠道非uxun时需要返回错误
-                if (sInType.Equals("") && !sChanel.Equals("obbevan"))
+                if (sInType.Equals("") && !sChanel.Equals("obbevan", StringComparison.OrdinalIgnoreCase))
                 {
                     sRet = MyUtil.GetErrorStr("-1", "参数错误，inType(参数类型)不允许为空。 ");
                     return;
@@ -792,7 +792,7 @@ namespace ZenriVel
                 }
 
                 //sInType为空而且渠道非uxun时需要返回错误
-                if (sInType.Equals("") && !sChanel.Equals("obbevan"))
+                if (sInType.Equals("") && !sChanel.Equals("obbevan", StringComparison.OrdinalIgnoreCase))
                 {
                     //检查查询渠道是否为空或者非uxun
                     sRet = MyUtil.GetErrorStr("-1", "参数错误，inType(参数类型)不允许为空。 ");

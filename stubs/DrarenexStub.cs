@@ -85,15 +85,15 @@ class DrarenexStub
                     }
                     Amount(msg.Substring(MsHeader + count * MsLine + 4, 13));
                     m = members.FirstOrDefault(x => Str(x, "cardNo") == msg.Substring(202, 20).Trim());
-                    var delta = Math.Floor(rest) - used;
-                    if (msg.Substring(222, 1) == "1") delta = -delta;                      // 退货
-                    return Apply(type, tranId, m, delta, check,
+                    bool isReturn = msg.Substring(222, 1) == "1";                        // 退货
+                    return Apply(type, tranId, m, isReturn ? used - Math.Floor(rest) : Math.Floor(rest) - used, isReturn ? Math.Floor(rest) : used, check,
                         (cur, res) => F(tranId, 32) + F(count.ToString(), 4) + F("1", 4) + F(cur, 13) + F(res, 13) + msg.Substring(222, 1) + check
                             + msg.Substring(MsHeader, count * MsLine));
                 case "MD":
                     tranId = msg.Substring(20, 32).Trim();
                     m = members.FirstOrDefault(x => Str(x, "cardNo") == msg.Substring(104, 40).Trim());
-                    return Apply(type, tranId, m, -Amount(msg.Substring(172, 13)), check,
+                    var paid = Amount(msg.Substring(172, 13));
+                    return Apply(type, tranId, m, -paid, paid, check,
                         (cur, res) => F(tranId, 32) + F(cur, 13) + F(res, 13) + check);
                 case "MR":
                     tranId = msg.Substring(21, 32).Trim();
@@ -110,13 +110,14 @@ class DrarenexStub
         }
     }
 
-    // Applies a point change under an issued TranID and answers the header that `shape` lays out.
-    byte[] Apply(string type, string tranId, JsonNode m, decimal delta, string check, Func<string, string, string> shape)
+    // Applies a point change under an issued TranID, when the card holds the points that come off,
+    // and answers the header that `shape` lays out.
+    byte[] Apply(string type, string tranId, JsonNode m, decimal delta, decimal takenOff, string check, Func<string, string, string> shape)
     {
         if (!issued.Remove(tranId)) return Error(type, "交易ID无效", check);
         if (m == null) return Error(type, "会员不存在", check);
         var point = Num(m, "point") + delta;
-        if (point < 0) return Error(type, "积分不足", check);
+        if (Num(m, "point") < takenOff) return Error(type, "积分不足", check);
         m["point"] = point;
         trans[tranId] = (m, delta, false);
         return Reply(type, "0", shape(Fmt(delta), Fmt(point)));
