@@ -85,8 +85,9 @@ class DrarenexStub
                     }
                     Amount(msg.Substring(MsHeader + count * MsLine + 4, 13));
                     m = members.FirstOrDefault(x => Str(x, "cardNo") == msg.Substring(202, 20).Trim());
-                    bool isReturn = msg.Substring(222, 1) == "1";                        // 退货
-                    return Apply(type, tranId, m, isReturn ? used - Math.Floor(rest) : Math.Floor(rest) - used, isReturn ? Math.Floor(rest) : used, check,
+                    var earned = Math.Floor(rest);                                       // one point a unit paid otherwise
+                    bool isReturn = msg.Substring(222, 1) == "1";                        // 退货: used come back, earned go
+                    return Apply(type, tranId, m, isReturn ? used - earned : earned - used, isReturn ? earned : used, check,
                         (cur, res) => F(tranId, 32) + F(count.ToString(), 4) + F("1", 4) + F(cur, 13) + F(res, 13) + msg.Substring(222, 1) + check
                             + msg.Substring(MsHeader, count * MsLine));
                 case "MD":
