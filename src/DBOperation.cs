@@ -49,22 +49,31 @@ namespace ZenriVel
             return ExecuteSqlWithTran(new List<string> { sql });
         }
 
-        /// <summary>
-        /// 在一个事务内执行全部语句，出错时回滚并抛出异常
-        /// </summary>
         public string ExecuteSqlWithTran(List<string> lstSQL)
+        {
+            return ExecuteSqlWithTran(lstSQL, new List<SqlParameter[]>());
+        }
+
+        /// <summary>
+        /// 在一个事务内执行全部语句，lstParams[i]为第i条语句的参数（缺省或null为无参数），出错时回滚并抛出异常
+        /// </summary>
+        public string ExecuteSqlWithTran(List<string> lstSQL, List<SqlParameter[]> lstParams)
         {
             JArray rows = new JArray();
             conn.Open();
             SqlTransaction tran = conn.BeginTransaction();
             try
             {
-                foreach (string sql in lstSQL)
+                for (int i = 0; i < lstSQL.Count; i++)
                 {
                     DataTable dt = new DataTable();
-                    using (SqlCommand cmd = new SqlCommand(sql, conn, tran))
+                    using (SqlCommand cmd = new SqlCommand(lstSQL[i], conn, tran))
                     using (SqlDataAdapter da = new SqlDataAdapter(cmd))
                     {
+                        if (i < lstParams.Count && lstParams[i] != null)
+                        {
+                            cmd.Parameters.AddRange(lstParams[i]);
+                        }
                         da.Fill(dt);
                     }
                     foreach (DataRow dr in dt.Rows)

@@ -38,10 +38,10 @@ namespace ZenriVel
 
             public byte[] StructToBytes()
             {
-                // 1、request
-                string sendStr = string.Format("{0,-4}{1,-2}{2,1}{3,-100}{4,-4}",
-                Length, RequstType, Result, ErrMes, ValidNO);
-                return Encoding.UTF8.GetBytes(sendStr);
+                // 1、request（消息与BytesToStruct一致，按gb2312字节补足100位）
+                byte[] mes = Encoding.GetEncoding("gb2312").GetBytes(ErrMes.PadRight(100)).Take(100).ToArray();
+                string sendStr = string.Format("{0,-4}{1,-2}{2,1}", Length, RequstType, Result);
+                return Encoding.UTF8.GetBytes(sendStr).Concat(mes).Concat(Encoding.UTF8.GetBytes(string.Format("{0,-4}", ValidNO))).ToArray();
             }
 
 

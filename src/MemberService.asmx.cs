@@ -1110,7 +1110,8 @@ namespace ZenriVel
                     //调用会员接口
                     WebCardApiObbevan clsWCard = new WebCardApiObbevan();
 
-                    sRet = clsWCard.MemberStorePay(sItemList);
+                    //充值与退款一样增加储值余额
+                    sRet = clsWCard.MemberStoreRefund(sItemList);
                     Global.log4.Debug("[会员储值充值]调用返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "")));
                 }
                 else if (string.Compare(sChannel, "allaBex", true) == 0)

@@ -141,7 +141,7 @@ namespace ZenriVel
                     }
                     else if (pair.Value.GetType() == typeof(String))
                     {
-                        xml += "<" + pair.Key + ">" + pair.Value.ToString() + "</" + pair.Key + ">";
+                        xml += "<" + pair.Key + ">" + System.Security.SecurityElement.Escape(pair.Value.ToString()) + "</" + pair.Key + ">";
                     }
                     else//除了string和int类型不能含有其他数据类型
                     {
@@ -430,10 +430,11 @@ namespace ZenriVel
         /// <returns>签名是否正确</returns>
         public bool CheckSignMD5(string strKey)
         {
-            //如果没有设置签名，则跳过检测
+            //如果没有设置签名，则抛异常
             if (!IsSet("sign"))
             {
-                return true;
+                Global.log4.Error("MyData签名不存在!");
+                throw new MyException("MyData签名不存在!");
             }
             //如果设置了签名但是签名为空，则抛异常
             if (GetValue("sign") == null || GetValue("sign").ToString() == "")
@@ -470,7 +471,7 @@ namespace ZenriVel
         public static string SHA1(string str)
         {
             Byte[] result;
-            Byte[] clearData = Encoding.Default.GetBytes(str);
+            Byte[] clearData = Encoding.UTF8.GetBytes(str);
 
             /* 对源字符串clearData哈希运算后，存放到result中 */
 

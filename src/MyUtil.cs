@@ -168,7 +168,7 @@ namespace ZenriVel
         public static Boolean CheckJsonKey(Newtonsoft.Json.Linq.JObject jo, String key)
         {
             // 检查数据合法性
-            if (jo.Property(key) == null || jo.Property(key).ToString() == "")
+            if (jo.Property(key) == null || jo.Property(key).Value.ToString() == "")
             {
                 //返回数据为必填项
                 return false;

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 namespace ZenriVel
 {
@@ -26,6 +27,7 @@ namespace ZenriVel
                 result.ValidNO = "1234";
                 result.ErrMes = e.Message.Length > 100 ? e.Message.Substring(0, 100) : e.Message;
 
+                socketSender.Close();
                 return result.StructToBytes();
             }
 
@@ -42,6 +44,7 @@ namespace ZenriVel
                 result.ValidNO = "1234";
                 result.ErrMes = e.Message.Length > 100 ? e.Message.Substring(0, 100) : e.Message;
 
+                socketSender.Close();
                 return result.StructToBytes();
             }
 
@@ -52,25 +55,32 @@ namespace ZenriVel
             int bytes = 0;  //单次接收数据的数量
             int astrLen = 0;  //接收数据的数量
             int n = 0;  //记录接收次数判断
+            int pkgLen = 0;  //报文头4位长度（不含这4位）
 
             // 条件 1：服务器没有返回数据
             // 条件 2：一次接收数据多于规定的长度1024byte,接收10次，结束
-            do
+            // 条件 3：已收到报文头长度所示的完整报文
+            try
             {
-                bytes = socketSender.Receive(recvBytes, recvBytes.Length, SocketFlags.None);
+                do
+                {
+                    bytes = socketSender.Receive(recvBytes, recvBytes.Length, SocketFlags.None);
 
-                if (bytes <= 0)       // 服务器没有返回数据 
-                    break;
+                    if (bytes <= 0)       // 服务器没有返回数据 
+                        break;
 
-                //将每次接收的数据拷贝到cByte数组里
-                Array.Copy(recvBytes, 0, cByte, astrLen, bytes);
-                //记录数据的大小
-                astrLen += bytes;
+                    //将每次接收的数据拷贝到cByte数组里
+                    Array.Copy(recvBytes, 0, cByte, astrLen, bytes);
+                    //记录数据的大小
+                    astrLen += bytes;
+                }
+                while (n++ < 9 && !(astrLen >= 4 && int.TryParse(Encoding.ASCII.GetString(cByte, 0, 4), out pkgLen) && astrLen >= pkgLen + 4));
             }
-            while (n++ < 9);
-
-            //关闭连接
-            socketSender.Close();
+            finally
+            {
+                //关闭连接
+                socketSender.Close();
+            }
 
             //创建一个byte类型的astr数组，存放数据 ，并返回数据
             byte[] astr = new byte[astrLen];

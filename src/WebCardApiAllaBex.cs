@@ -721,7 +721,7 @@ namespace ZenriVel
                     { sOperAmt = ""; }
                     else
                     {
-                        middata.GetValue("operAmt").ToString();
+                        sOperAmt = middata.GetValue("operAmt").ToString();
                     }
                     if (!(middata.IsSet("operUser")) || middata.GetValue("operUser").ToString() == "")
                     { sOperUser = ""; }
@@ -744,7 +744,7 @@ namespace ZenriVel
                     string sSaleAmounttemp = Math.Abs(double.Parse(sSaleAmount)).ToString("F2");
 
                     interfaceUrlConfig = config.memberUrl + "/member-service/api" + config.erpVersion + "/members/savingsPayRefundByOrderNum";
-                    send = "{\"orderId\":" + JsonConvert.ToString(sBillNo) + ",\"money\":" + sSaleAmounttemp + ",\"memberCard\":" + JsonConvert.ToString(sCardNo) + ",\"organizationCode\":\""
+                    send = "{\"orderId\":" + JsonConvert.ToString(sBillNo) + ",\"money\":" + JsonNumber(sOperAmt) + ",\"memberCard\":" + JsonConvert.ToString(sCardNo) + ",\"organizationCode\":\""
                     + config.OrganizationCode + "\",\"channelsCode\":\"" + config.Channel + "\",\"terminalsCode\":\"" + config.Terminal + "\"}";
 
                     Global.log4.Debug("[会员储值退款]参数:" + send);

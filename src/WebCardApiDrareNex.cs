@@ -139,7 +139,7 @@ namespace ZenriVel
 
                 DrarenexStruct.MiRequest request;
                 request = new DrarenexStruct.MiRequest("MI");
-                request.BranCode = cfg.storeId;
+                request.BranCode = cfg.storeId == "" ? storeId : cfg.storeId;
                 request.posNo = posNo == "" ? cfg.Terminal : posNo;
                 request.ValidNO = MyUtil.GenerateNonceStr().Substring(0, 4);
                 url = cfg.memberUrl;
@@ -198,7 +198,7 @@ namespace ZenriVel
             if (tranID.Length < 2 || tranID.Substring(0, 2) != "OK")
             {
                 string retMesg;
-                if (tranID.Length < 2)
+                if (tranID.Length > 2)
                 {
                     retMesg = "[会员积分操作]失败：" + tranID.Substring(2);
                 }else
@@ -377,7 +377,7 @@ namespace ZenriVel
             if (tranID.Length < 2 || tranID.Substring(0, 2) != "OK")
             {
                 string retMesg;
-                if (tranID.Length < 2)
+                if (tranID.Length > 2)
                 {
                     retMesg = "[积分支付]失败：" + tranID.Substring(2);
                 }
@@ -475,6 +475,7 @@ namespace ZenriVel
             // number only the latest transaction is reversed.
             string sqlSql_qrt = string.Format("select top 1 nid, billno , cardno , tranid , trandate, flag from tc_tranid where billno = '{0}' order by nid desc", SqlQuote(saleNo));
             DataRow dr = mysql.GetDataRow(sqlSql_qrt);
+            mysql.Dispose();
             // No row, or flag 1 (already reversed), returns the plain success result. Repeating a
             // reversal therefore sends nothing and reports success.
             if (dr == null || dr["flag"].ToString() == "1")

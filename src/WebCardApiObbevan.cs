@@ -61,14 +61,18 @@ namespace ZenriVel
         #region 会员积分-减积分
         public string MemberPointReduce(string cardNo, string userType, string storeId, string Integral, string tradeNo, string operUser, string posNo, string cardBillNo, string correctFlag)
         {
-            string strSql = "execute psal_save_card_reco_webservice '" + SqlText(cardNo) + "','" + SqlText(userType) + "','" + SqlText(tradeNo) + "','" + SqlText(storeId) + "','7',-" + SqlNumber(Integral) + ",'" + SqlText(operUser) + "','" + SqlText(cardBillNo) + "'," + SqlNumber(correctFlag);
+            //参数化传值，积分在此取负数
+            string strSql = "execute psal_save_card_reco_webservice @cardNo,@userType,@tradeNo,@storeId,'7',@integral,@operUser,@cardBillNo,@correctFlag";
+            SqlParameter[] sqlParams = { new SqlParameter("@cardNo", cardNo), new SqlParameter("@userType", userType), new SqlParameter("@tradeNo", tradeNo),
+                new SqlParameter("@storeId", storeId), new SqlParameter("@integral", -decimal.Parse(SqlNumber(Integral), CultureInfo.InvariantCulture)),
+                new SqlParameter("@operUser", operUser), new SqlParameter("@cardBillNo", cardBillNo), new SqlParameter("@correctFlag", SqlNumber(correctFlag)) };
 
             List<string> lstSQL = new List<string>();
             lstSQL.Add(strSql);
             Global.log4.Debug("[会员减积分]SQL命令:" + strSql);
 
             DBOperationCard dao = new DBOperationCard();
-            string outInfos = dao.ExecuteSqlWithTran(lstSQL);
+            string outInfos = dao.ExecuteSqlWithTran(lstSQL, new List<SqlParameter[]> { sqlParams });
             Global.log4.Info("[会员减积分]结果:" + outInfos);
             dao.Dispose();
 
@@ -99,6 +103,7 @@ namespace ZenriVel
         public string MemberStoreRefund(string sparams)
         {
             List<string> lstSQL= new List<string>();
+            List<SqlParameter[]> lstParams = new List<SqlParameter[]>();
 
             string outInfos =MyUtil.GetErrorStr("SYSTEM_ERROR","系统异常:[会员储值充值]");
             try
@@ -153,13 +158,21 @@ namespace ZenriVel
 
 
                 string strSql;
+                SqlParameter[] sqlParams = null;
  
                 if (cardBillNo.Length > 1 && correctFlag.Length > 0)
-                    strSql = " psal_save_checkpay_webservice  '4','" + SqlText(cardNo) + "','" + SqlText(tradeNo) + "','" + SqlText(storeId) + "','8',-" + SqlNumber(operAmt) +",'"+ SqlText(operUser) +"','"+SqlText(cardBillNo)+"'," + SqlNumber(correctFlag);
+                {
+                    //参数化传值，金额在此取负数
+                    strSql = " psal_save_checkpay_webservice  '4',@cardNo,@tradeNo,@storeId,'8',@operAmt,@operUser,@cardBillNo,@correctFlag";
+                    sqlParams = new SqlParameter[] { new SqlParameter("@cardNo", cardNo), new SqlParameter("@tradeNo", tradeNo), new SqlParameter("@storeId", storeId),
+                        new SqlParameter("@operAmt", -decimal.Parse(SqlNumber(operAmt), CultureInfo.InvariantCulture)), new SqlParameter("@operUser", operUser),
+                        new SqlParameter("@cardBillNo", cardBillNo), new SqlParameter("@correctFlag", SqlNumber(correctFlag)) };
+                }
                 else
                     strSql = " pandroid_card_oper_reco  '" + SqlText(cardNo) + "','" + SqlText(tradeNo) +"','" + SqlText(storeId) +"','8',-1,'-" + SqlText(operAmt) +"','"+ SqlText(operUser) +"'";
                            
                 lstSQL.Add(strSql);
+                lstParams.Add(sqlParams);
                 }
  
               
@@ -168,7 +181,7 @@ namespace ZenriVel
                 string strlstSQL=string.Join(",", lstSQL.ToArray());
                 Global.log4.Debug("[会员储值退款]调用参数:" + strlstSQL);
 
-                outInfos=dao.ExecuteSqlWithTran(lstSQL); 
+                outInfos=dao.ExecuteSqlWithTran(lstSQL, lstParams); 
                 dao.Dispose();
 
                 Global.log4.Info("[会员储值退款]--返回结果:"+outInfos);
@@ -183,7 +196,7 @@ namespace ZenriVel
         }
         #endregion
 
-        #region 会员储值充值 ObbevanMemberStorePay
+        #region 会员储值消费 ObbevanMemberStorePay
         public string MemberStorePay(string sparams) 
         {
             List<string> lstSQL= new List<string>();

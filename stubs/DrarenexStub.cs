@@ -133,7 +133,7 @@ class DrarenexStub
     static byte[] Reply(string type, params string[] fields)
     {
         var body = Concat(Gb.GetBytes(type), Gb.GetBytes(string.Concat(fields)));
-        return Concat(Encoding.ASCII.GetBytes((body.Length + 4).ToString("D4")), body);
+        return Concat(Encoding.ASCII.GetBytes(body.Length.ToString("D4")), body);     // the length leaves itself out, as SockHelper's "107" of 111 bytes
     }
 
     static byte[] Concat(byte[] a, byte[] b) => a.Concat(b).ToArray();

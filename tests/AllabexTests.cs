@@ -58,7 +58,10 @@ public class AllabexTests
         var order = Service.Unique("SP", 12);
         Assert.Equal("0", Store("MemberStorePay", Item(order, "80")).Code());
         Assert.Equal(before - 80, StoredValue(Card2));
-        Assert.Equal("0", Store("MemberStoreRefund", Item(order, "30")).Code());
+        // A sale of 100, 30 of it paid from the stored value: the refund gives back the 30.
+        var refund = Item(order, "30");
+        refund["saleAmount"] = "100";
+        Assert.Equal("0", Store("MemberStoreRefund", refund).Code());
         Assert.Equal(before - 50, StoredValue(Card2));
         // MemberStorePay with correctFlag 1 takes a payment back by its order.
         Assert.Equal("0", Store("MemberStorePay", Item(order, "20", "1")).Code());

@@ -18,6 +18,7 @@ public class HostTests
         Assert.Equal("-1", Service.Post("MemberInfoQuery", new { inPara = "88000000000001", channel = "allaBex" }).Code());
         Assert.Equal("-1", Service.Post("MemberPointAdd", new { cardNo = "10001", channel = "obbevan" }).Code());
         Assert.Equal("-1", Service.Post("MemberStorePay", new { itemList = new object[0] }).Code());
+        Assert.Equal("-1", Service.Post("MemberStorePay", new { channel = "", itemList = new object[0] }).Code());
         Assert.Equal("-2", Service.Post("MemberInfoQuery", new { inPara = "1", inType = "1", channel = "nope" }).Code());
         Assert.Equal("-2", Service.Post("GiftCardQuery", new { cardNo = "1", channel = "obbevan" }).Code());
         // A POS that posts the JSON with a form content type reaches the same method.

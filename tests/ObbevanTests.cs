@@ -34,6 +34,9 @@ public class ObbevanTests
         Assert.Equal(before + 35, Member(Card).Num("member_point"));
         Service.Post("MemberSaleRecorde", new { cardNo = Card, channel = "obbevan", operAmt = "5", operKind = "7" });
         Assert.Equal(before + 40, Member(Card).Num("member_point"));
+        // A negative amount to reduce adds it.
+        Assert.Equal("0", Service.Post("MemberPointReduce", new { cardNo = Card, channel = "obbevan", integral = "-5", cardBillNo = Service.Unique("PT", 20) }).Code());
+        Assert.Equal(before + 45, Member(Card).Num("member_point"));
 
         var refused = Service.Post("MemberPointReduce", new { cardNo = Card2, channel = "obbevan", integral = "100000" });
         Assert.Equal("-1", refused.Code());
@@ -52,14 +55,16 @@ public class ObbevanTests
         // With cardBillNo and correctFlag: the checkpay procedure, '4'.
         Assert.Equal("0", Post("MemberStorePay", Pay(Card2, "15", Service.Unique("SV", 20), "0")).Code());
         Assert.Equal("0", Post("MemberStoreRefund", Pay(Card2, "5", Service.Unique("SV", 20), "0")).Code());
+        Assert.Equal("0", Post("MemberStoreRefund", Pay(Card2, "-1", Service.Unique("SV", 20), "0")).Code());
+        // A recharge adds to the stored value.
         Assert.Equal("0", Post("MemberStoreRecharge", Pay(Card2, "2")).Code());
-        Assert.Equal(balance - 32, Balance());
-        Assert.Equal(spend + 32, Spend());
+        Assert.Equal(balance - 29, Balance());
+        Assert.Equal(spend + 29, Spend());
 
         var refused = Post("MemberStorePay", Pay(Card2, "100000"));
         Assert.Equal("-1", refused.Code());
         Assert.Contains("储值余额不足", (string)refused["message"]);
-        Assert.Equal(balance - 32, Balance());
+        Assert.Equal(balance - 29, Balance());
     }
 
     [Fact]
