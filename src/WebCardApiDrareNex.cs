@@ -40,7 +40,7 @@ namespace ZenriVel
                 request = new DrarenexStruct.MqRequest("MQ");
                 // A configured store ID overrides the caller's, while for the POS number the
                 // caller's value wins over the configured terminal.
-                request.BranCode = cfg.storeId == "" ? storeId : cfg.storeId; ;
+                request.BranCode = cfg.storeId == "" ? storeId : cfg.storeId;
                 request.posNo = posNo == "" ? cfg.Terminal : posNo;
                 // Type "5" puts the input in the card-number field. Every other type sends it as
                 // another kind of number.
@@ -188,7 +188,7 @@ namespace ZenriVel
             string sendStrMS = "";
             string bodyStrMSTail = "";
             string sendBody = "";
-            string date1 = "";
+            string tranDate = "";
             string tranID = "";
             string type = "0";
             tranID = GetTranId(storeId, posNo);
@@ -224,7 +224,7 @@ namespace ZenriVel
                 port = url.Substring(url.IndexOf(":") + 1);
                 storeId = cfg.storeId == "" ? storeId : cfg.storeId;
 
-                date1 = MyUtil.GetCurrentDateTime1();
+                tranDate = MyUtil.GetCurrentDateTime1();
 
                 double dSaleAmount = double.Parse(saleAmount);
                 // A negative amount marks a return (type "1"). The sign is taken before Math.Abs
@@ -246,7 +246,7 @@ namespace ZenriVel
                     // Every field is left-aligned and space-padded to the width given in its
                     // format item.
                     sendStrMS = string.Format("{0,-2}{1,-18}{2,-32}{3,-4}{4,-4}{5,-20}{6,-10}{7,-8}{8,-14}{9,-40}{10,-20}{11,-10}{12,-20}{13,-20}{14,-1}{15,-4}"
-                        , "MS", " ", tranID, "2", "1", storeId, posNo, saleNo.Substring(11,7), date1, " ", " ", operUser , "", cardNo, type, MyUtil.GenerateNonceStr().Substring(0, 4));
+                        , "MS", " ", tranID, "2", "1", storeId, posNo, saleNo.Substring(11,7), tranDate, " ", " ", operUser , "", cardNo, type, MyUtil.GenerateNonceStr().Substring(0, 4));
                     // Plain two-decimal text, as the 100002 line below, so the fixed-width
                     // numeric field gets no group separators.
                     string stpay = dintegral.ToString("0.00");
@@ -260,8 +260,7 @@ namespace ZenriVel
                             "", //后续说明
                             "", "", "", "0");
 
-                    var chg = Convert.ToDouble(dSaleAmount - dintegral);
-                    var strChg = chg.ToString("0.00");
+                    string strChg = (dSaleAmount - dintegral).ToString("0.00");
                     bodyStrMSTail += string.Format("{0,-20}{1,-10}{2,-13}{3,-13}{4,-10}{5,-3}{6,-20}{7,-20}{8,-20}{9,-20}{10,-10}"
                             , "100002", //券编码或类型
                             "1.000", //券的数量
@@ -276,7 +275,7 @@ namespace ZenriVel
                     // Single-tender case: the points cover the whole amount. The value is
                     // formatted with default double formatting, not N2.
                     sendStrMS = string.Format("{0,-2}{1,-18}{2,-32}{3,-4}{4,-4}{5,-20}{6,-10}{7,-8}{8,-14}{9,-40}{10,-20}{11,-10}{12,-20}{13,-20}{14,-1}{15,-4}"
-                        , "MS", " ", tranID, "1", "1", storeId, posNo, saleNo.Substring(11, 7), date1, " ", " ", operUser , "",cardNo, type, MyUtil.GenerateNonceStr().Substring(0,4));
+                        , "MS", " ", tranID, "1", "1", storeId, posNo, saleNo.Substring(11, 7), tranDate, " ", " ", operUser , "",cardNo, type, MyUtil.GenerateNonceStr().Substring(0,4));
                    
                     bodyStrMSTail += string.Format("{0,-20}{1,-10}{2,-13}{3,-13}{4,-10}{5,-3}{6,-20}{7,-20}{8,-20}{9,-20}{10,-10}"
                             , "100001", //券编码或类型
@@ -298,14 +297,14 @@ namespace ZenriVel
                 // message by fixed offsets.
                 sendBody = sendStrMS + bodyStrMSTail + sendStrMD;
 
-                DBOperationCard mysqlcard = new DBOperationCard();
+                DBOperationCard daoCard = new DBOperationCard();
                 string sqlTranid = string.Format("insert into tc_tranid( billno , cardno , tranid , trandate, flag, dcreatetime ) values('{0}','{1}','{2}','{3}', 0 , getdate() )"
-                        , SqlQuote(saleNo), SqlQuote(cardNo), SqlQuote(tranID), SqlQuote(date1));
+                        , SqlQuote(saleNo), SqlQuote(cardNo), SqlQuote(tranID), SqlQuote(tranDate));
                 // The transaction ID is stored before the sale is sent, so a later reversal can
                 // find it by bill number. If the insert throws, the catch below returns code 10
                 // and nothing reaches the server.
-                mysqlcard.ExecuteSqlWithTran(sqlTranid); //操作数据库失败会抛出异常 防止前方交易无法还原 调用提前获取交易ID的操作
-                mysqlcard.Dispose();
+                daoCard.ExecuteSqlWithTran(sqlTranid); //操作数据库失败会抛出异常 防止前方交易无法还原 调用提前获取交易ID的操作
+                daoCard.Dispose();
 
                 Global.log4.Debug("[会员积分操作]请求报文:" + sendBody);
 
@@ -345,11 +344,11 @@ namespace ZenriVel
                 // value throws, and the catch below reports it as code 10.
                 string curPoint = SqlNumber(response.CurPoint);
                 string resPoint = SqlNumber(response.ResPoint);
-                DBOperation mysql = new DBOperation();
-                string sqlSql = string.Format("insert into tc_point_reco( billno , cardno , point, totalpoint, dcreatetime ) values('{0}','{1}',{2},{3}, getdate() )"
+                DBOperation dao = new DBOperation();
+                string strSql = string.Format("insert into tc_point_reco( billno , cardno , point, totalpoint, dcreatetime ) values('{0}','{1}',{2},{3}, getdate() )"
                         , SqlQuote(saleNo), SqlQuote(cardNo), curPoint, resPoint);
-                mysql.ExecuteSqlWithTran(sqlSql); //操作数据库失败会抛出异常 防止前方交易无法还原 调用提前获取交易ID的操作
-                mysql.Dispose();
+                dao.ExecuteSqlWithTran(strSql); //操作数据库失败会抛出异常 防止前方交易无法还原 调用提前获取交易ID的操作
+                dao.Dispose();
 
                 responseStr = MyUtil.SetResultJoson("0", "", jsData);
             }
@@ -370,8 +369,7 @@ namespace ZenriVel
         {
             string responseStr;
             string sendStrMD = "";
-            string sendStrMS = "";
-            string date1 = "";
+            string tranDate = "";
             string tranID ="";
             tranID = GetTranId(storeId, posNo);
             if (tranID.Length < 2 || tranID.Substring(0, 2) != "OK")
@@ -401,32 +399,29 @@ namespace ZenriVel
                 port = url.Substring(url.IndexOf(":") + 1);
                 storeId = cfg.storeId == "" ? storeId : cfg.storeId;
 
-                date1 = MyUtil.GetCurrentDateTime1();
+                tranDate = MyUtil.GetCurrentDateTime1();
                 
                 // The point payment goes as a single MD message with pay code "0002" and the
                 // points in a 13-character field. The license field is filled from the POS number.
-                sendStrMS = string.Format("{0,-2}{1,-18}{2,-32}{3,-20}{4,-10}{5,-8}{6,-14}{7,-40}{8,-20}{9,-4}"
-                    , "MD", cfg.GetPosLicense(posNo), tranID, storeId, posNo, saleNo.Substring(11, 7), date1,
+                sendStrMD = string.Format("{0,-2}{1,-18}{2,-32}{3,-20}{4,-10}{5,-8}{6,-14}{7,-40}{8,-20}{9,-4}"
+                    , "MD", cfg.GetPosLicense(posNo), tranID, storeId, posNo, saleNo.Substring(11, 7), tranDate,
                     cardNo, " " , MyUtil.GenerateNonceStr().Substring(0, 4));
-                sendStrMS += string.Format("{0,-4}{1,-13}", "0002", integral);
-                
-                sendStrMD = sendStrMS;
-                string sendBody = sendStrMD;
+                sendStrMD += string.Format("{0,-4}{1,-13}", "0002", integral);
 
-                DBOperationCard mysql = new DBOperationCard();
+                DBOperationCard dao = new DBOperationCard();
 
-                string sqlSql = string.Format("insert into tc_tranid( billno , cardno , tranid , trandate, flag, dcreatetime ) values('{0}','{1}','{2}','{3}', 0, getdate() )"
-                        , SqlQuote(saleNo), SqlQuote(cardNo), SqlQuote(tranID), SqlQuote(date1));
+                string strSql = string.Format("insert into tc_tranid( billno , cardno , tranid , trandate, flag, dcreatetime ) values('{0}','{1}','{2}','{3}', 0, getdate() )"
+                        , SqlQuote(saleNo), SqlQuote(cardNo), SqlQuote(tranID), SqlQuote(tranDate));
                 List<String> sqlList = new List<string>();
-                sqlList.Add(sqlSql);
+                sqlList.Add(strSql);
                 // The insert runs as a one-statement list, again before the socket call, so a
                 // database failure prevents the payment from being sent.
-                mysql.ExecuteSqlWithTran(sqlList); //操作数据库失败会抛出异常 防止前方交易无法还原 调用提前获取交易ID的操作
-                mysql.Dispose();
+                dao.ExecuteSqlWithTran(sqlList); //操作数据库失败会抛出异常 防止前方交易无法还原 调用提前获取交易ID的操作
+                dao.Dispose();
 
-                Global.log4.Debug("[积分支付]请求报文:" + sendBody);
+                Global.log4.Debug("[积分支付]请求报文:" + sendStrMD);
 
-                byte[] result = SockHelper.TcSocketrequest(ip, port, Encoding.UTF8.GetBytes(sendBody));
+                byte[] result = SockHelper.TcSocketrequest(ip, port, Encoding.UTF8.GetBytes(sendStrMD));
                 Global.log4.Debug("[积分支付]返回报文:" + Encoding.GetEncoding("gb2312").GetString(result));
             
 
@@ -470,12 +465,12 @@ namespace ZenriVel
         public String MemberPointReversal(string cardNo, string storeId, string saleAmount, string integral
             , string saleNo, string operUser, string posNo, string correctFlag)
         {
-            DBOperationCard mysql = new DBOperationCard();
+            DBOperationCard dao = new DBOperationCard();
             // Takes the newest tc_tranid row for the bill, so after a retry under the same bill
             // number only the latest transaction is reversed.
-            string sqlSql_qrt = string.Format("select top 1 nid, billno , cardno , tranid , trandate, flag from tc_tranid where billno = '{0}' order by nid desc", SqlQuote(saleNo));
-            DataRow dr = mysql.GetDataRow(sqlSql_qrt);
-            mysql.Dispose();
+            string strSqlQuery = string.Format("select top 1 nid, billno , cardno , tranid , trandate, flag from tc_tranid where billno = '{0}' order by nid desc", SqlQuote(saleNo));
+            DataRow dr = dao.GetDataRow(strSqlQuery);
+            dao.Dispose();
             // No row, or flag 1 (already reversed), returns the plain success result. Repeating a
             // reversal therefore sends nothing and reports success.
             if (dr == null || dr["flag"].ToString() == "1")
@@ -500,23 +495,23 @@ namespace ZenriVel
 
             string nid = dr["nid"].ToString();
             string tranID = dr["tranid"].ToString();
-            string date1 = dr["trandate"].ToString();
-            string sendStrMS = "";
+            string tranDate = dr["trandate"].ToString();
+            string sendStrMR = "";
             // An empty saleAmount marks a point-payment reversal, sent as type "1" with a
             // 7-character bill key. Otherwise it is a sale reversal, type "2", and the key also
             // takes the character at index 17, so saleNo needs at least 18 characters here.
             if (saleAmount == "") //积分支付冲正
             {
-                sendStrMS = string.Format("{0,-2}{1,-18}{2,1}{3,-32}{4,-20}{5,-10}{6,-8}{7,-14}{8,-4}"
-                    , "MR", cfg.GetPosLicense(posNo), "1", tranID, storeId, posNo, saleNo.Substring(11, 7), date1, MyUtil.GenerateNonceStr().Substring(0, 4));
+                sendStrMR = string.Format("{0,-2}{1,-18}{2,1}{3,-32}{4,-20}{5,-10}{6,-8}{7,-14}{8,-4}"
+                    , "MR", cfg.GetPosLicense(posNo), "1", tranID, storeId, posNo, saleNo.Substring(11, 7), tranDate, MyUtil.GenerateNonceStr().Substring(0, 4));
             }
             else
             {
-                sendStrMS = string.Format("{0,-2}{1,-18}{2,1}{3,-32}{4,-20}{5,-10}{6,-8}{7,-14}{8,-4}"
-                , "MR", cfg.GetPosLicense(posNo), "2", tranID, storeId, posNo, saleNo.Substring(11, 7) + saleNo.Substring(17, 1), date1, MyUtil.GenerateNonceStr().Substring(0, 4));
+                sendStrMR = string.Format("{0,-2}{1,-18}{2,1}{3,-32}{4,-20}{5,-10}{6,-8}{7,-14}{8,-4}"
+                , "MR", cfg.GetPosLicense(posNo), "2", tranID, storeId, posNo, saleNo.Substring(11, 7) + saleNo.Substring(17, 1), tranDate, MyUtil.GenerateNonceStr().Substring(0, 4));
             }
-            Global.log4.Debug("[数据冲正]请求报文:" + sendStrMS);
-            byte[] result = SockHelper.TcSocketrequest(ip, port, Encoding.UTF8.GetBytes(sendStrMS));
+            Global.log4.Debug("[数据冲正]请求报文:" + sendStrMR);
+            byte[] result = SockHelper.TcSocketrequest(ip, port, Encoding.UTF8.GetBytes(sendStrMR));
             Global.log4.Debug("[数据冲正]返回报文:" + Encoding.GetEncoding("gb2312").GetString(result));
             // Only an exact 111-byte reply is treated as an error here. Any other length counts as
             // a successful reversal.
@@ -531,10 +526,10 @@ namespace ZenriVel
 
             // nid comes from the row read above and is written unquoted as a number. The flag is
             // set only after a non-error reply, so a failed reversal can be tried again.
-            string sqlSql = string.Format("update tc_tranid set flag = 1 where nid = {0}", nid);
-            DBOperationCard mysql2 = new DBOperationCard();
-            mysql2.ExecuteSqlWithTran(sqlSql);
-            mysql2.Dispose();
+            string strSql = string.Format("update tc_tranid set flag = 1 where nid = {0}", nid);
+            DBOperationCard daoUpdate = new DBOperationCard();
+            daoUpdate.ExecuteSqlWithTran(strSql);
+            daoUpdate.Dispose();
 
             return MyUtil.SetResultJoson();
             
