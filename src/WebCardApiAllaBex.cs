@@ -240,15 +240,15 @@ namespace ZenriVel
 
             AllabexConfig config = new AllabexConfig();
             interfaceUrlConfig = config.memberUrl + "/point-service/api" + config.erpVersion + "/pointList";
-            string sqlSetData = "{\"cardNumber\":" + JsonConvert.ToString(cardNumber) + ",\"pointTypeCode\":\"01\",\"organizationCode\":\"" + config.OrganizationCode
+            string sendParams = "{\"cardNumber\":" + JsonConvert.ToString(cardNumber) + ",\"pointTypeCode\":\"01\",\"organizationCode\":\"" + config.OrganizationCode
                                 + "\",\"channelsCode\":\"" + config.Channel + "\",\"terminalsCode\":\"" + config.Terminal
                                 + "\",\"billNum\":" + JsonConvert.ToString(saleNo) + ",\"pointSubtract\":0, \"pointAdd\":" + JsonNumber(pointNumber) + "}";
-            Global.log4.Debug("[会员积分增加]参数:" + sqlSetData);
+            Global.log4.Debug("[会员积分增加]参数:" + sendParams);
             Global.log4.Debug("[会员积分增加]url:" + interfaceUrlConfig);
 
             DateTime dtBegin = System.DateTime.Now;
             HttpService httpService = new HttpService();
-            string rstValue = httpService.Post(sqlSetData, interfaceUrlConfig, config.timeOut);
+            string rstValue = httpService.Post(sendParams, interfaceUrlConfig, config.timeOut);
             int midSecs = MyUtil.DateTimeSpan(dtBegin, System.DateTime.Now);
             if (midSecs > 5000)
             {
@@ -293,14 +293,14 @@ namespace ZenriVel
 
             AllabexConfig config = new AllabexConfig();
             interfaceUrlConfig = config.memberUrl + "/point-service/api" + config.erpVersion + "/pointList";
-            string sqlSetData = "{\"cardNumber\":" + JsonConvert.ToString(cardNumber) + ",\"pointTypeCode\":\"01\",\"organizationCode\":\"" + config.OrganizationCode
+            string sendParams = "{\"cardNumber\":" + JsonConvert.ToString(cardNumber) + ",\"pointTypeCode\":\"01\",\"organizationCode\":\"" + config.OrganizationCode
                                 + "\",\"channelsCode\":\"" + config.Channel + "\",\"terminalsCode\":\"" + config.Terminal
                                 + "\",\"billNum\":" + JsonConvert.ToString(saleNo) + ",\"pointAdd\":0, \"pointSubtract\":" + JsonNumber(pointNumber) + "}";
-            Global.log4.Debug("[会员积分减少]参数:" + sqlSetData);
+            Global.log4.Debug("[会员积分减少]参数:" + sendParams);
 
             DateTime dtBegin = System.DateTime.Now;
             HttpService httpService = new HttpService();
-            string rstValue = httpService.Post(sqlSetData, interfaceUrlConfig, config.timeOut);
+            string rstValue = httpService.Post(sendParams, interfaceUrlConfig, config.timeOut);
             int midSecs = MyUtil.DateTimeSpan(dtBegin, System.DateTime.Now);
             Global.log4.Debug("[会员积分减少]调用耗时:" + midSecs);
             if (midSecs > 5000)
@@ -346,12 +346,12 @@ namespace ZenriVel
 
             AllabexConfig config = new AllabexConfig();
             interfaceUrlConfig = config.memberUrl + "/point-service/api" + config.erpVersion + "/pointList";
-            string sqlSetData = "pageIndex=1&pageSize=10&cardNumber=" + cardNumber + "&billNum=" + saleNo + "&dateTime=" + saleNo.Substring(0, 8);
-            Global.log4.Debug("[积分明细查询]参数:" + sqlSetData);
+            string sendParams = "pageIndex=1&pageSize=10&cardNumber=" + cardNumber + "&billNum=" + saleNo + "&dateTime=" + saleNo.Substring(0, 8);
+            Global.log4.Debug("[积分明细查询]参数:" + sendParams);
 
             DateTime dtBegin = System.DateTime.Now;
             HttpService httpService = new HttpService();
-            string rstValue = httpService.Get(interfaceUrlConfig + "?" + sqlSetData);
+            string rstValue = httpService.Get(interfaceUrlConfig + "?" + sendParams);
             int midSecs = MyUtil.DateTimeSpan(dtBegin, System.DateTime.Now);
             if (midSecs > 5000)
             {
@@ -492,7 +492,7 @@ namespace ZenriVel
                     JArray jaMsg2 = JArray.Parse(rstValue);
                     if (jaMsg2.Count > 0 && MyUtil.CheckJsonKey((JObject)jaMsg2[0], "balance"))
                     {
-                        joOper.Add("save_balance", ((JObject)jaMsg2[0])["balance"].ToString());
+                        joOper.Add("save_balance", jaMsg2[0]["balance"].ToString());
                     }
                     if (!MyUtil.CheckJsonKey(joOper, "save_balance"))
                     {
@@ -528,8 +528,7 @@ namespace ZenriVel
         public string MemberStorePay(string sparams)
         {
             string interfaceUrlConfig;
-            List<string> ListTmp = new List<string>();
-            string sCardNo, stradeno, sStoreId, sOperAmt, sOperUser, sSaleAmount;
+            string sCardNo, sOperAmt, sSaleAmount;
             string sRetMsg;
             string sBillNo, sCorrectFlag;
             string send, sprice;
@@ -551,29 +550,11 @@ namespace ZenriVel
                     {
                         sCardNo = middata.GetValue("cardNo").ToString();
                     }
-                    if (!(middata.IsSet("tradeNo")) || middata.GetValue("tradeNo").ToString() == "")
-                    { stradeno = ""; }
-                    else
-                    {
-                        middata.GetValue("tradeNo").ToString();
-                    }
-                    if (!(middata.IsSet("storeId")) || middata.GetValue("storeId").ToString() == "")
-                    { sStoreId = ""; }
-                    else
-                    {
-                        middata.GetValue("storeId").ToString();
-                    }
                     if (!(middata.IsSet("operAmt")) || middata.GetValue("operAmt").ToString() == "")
                     { sOperAmt = ""; }
                     else
                     {
                         sOperAmt = middata.GetValue("operAmt").ToString();
-                    }
-                    if (!(middata.IsSet("operUser")) || middata.GetValue("operUser").ToString() == "")
-                    { sOperUser = ""; }
-                    else
-                    {
-                        middata.GetValue("operUser").ToString();
                     }
                     if (!(middata.IsSet("saleAmount")) || middata.GetValue("saleAmount").ToString() == "")
                     { sSaleAmount = ""; }
@@ -587,8 +568,7 @@ namespace ZenriVel
                     sCorrectFlag = (middata.IsSet("correctFlag")) ? middata.GetValue("correctFlag").ToString() : "";
                     if (sCorrectFlag == "") { sCorrectFlag = "0"; }
 
-                    string sSaleAmounttemp = Math.Abs(double.Parse(sSaleAmount)).ToString("F2");
-                    sprice = sSaleAmounttemp;
+                    sprice = Math.Abs(double.Parse(sSaleAmount)).ToString("F2");
                     if (sCorrectFlag.CompareTo("0") == 0)
                     {
                         interfaceUrlConfig = config.memberUrl + "/member-service/api" + config.erpVersion + "/members/savingsPay";
@@ -682,8 +662,7 @@ namespace ZenriVel
         public string MemberStoreRefund(string sparams)
         {
             string interfaceUrlConfig;
-            List<string> ListTmp = new List<string>();
-            string sCardNo, stradeno, sStoreId, sOperAmt, sOperUser, sSaleAmount;
+            string sCardNo, sOperAmt, sSaleAmount;
             string sRetMsg;
             string sBillNo;
             string send;
@@ -705,29 +684,11 @@ namespace ZenriVel
                     {
                         sCardNo = middata.GetValue("cardNo").ToString();
                     }
-                    if (!(middata.IsSet("tradeNo")) || middata.GetValue("tradeNo").ToString() == "")
-                    { stradeno = ""; }
-                    else
-                    {
-                        middata.GetValue("tradeNo").ToString();
-                    }
-                    if (!(middata.IsSet("storeId")) || middata.GetValue("storeId").ToString() == "")
-                    { sStoreId = ""; }
-                    else
-                    {
-                        middata.GetValue("storeId").ToString();
-                    }
                     if (!(middata.IsSet("operAmt")) || middata.GetValue("operAmt").ToString() == "")
                     { sOperAmt = ""; }
                     else
                     {
                         sOperAmt = middata.GetValue("operAmt").ToString();
-                    }
-                    if (!(middata.IsSet("operUser")) || middata.GetValue("operUser").ToString() == "")
-                    { sOperUser = ""; }
-                    else
-                    {
-                        middata.GetValue("operUser").ToString();
                     }
                     if (!(middata.IsSet("saleAmount")) || middata.GetValue("saleAmount").ToString() == "")
                     { sSaleAmount = ""; }
@@ -824,8 +785,7 @@ namespace ZenriVel
         public string MemberStoreRecharge(string sparams)
         {
             string interfaceUrlConfig;
-            List<string> ListTmp = new List<string>();
-            string sCardNo, sStoreId, sOperAmt, sOperUser;
+            string sCardNo, sOperAmt;
             string sRetMsg;
             string sBillNo, sLogMsg;
             string sendParams;
@@ -853,23 +813,11 @@ namespace ZenriVel
                     {
                         sBillNo = middata.GetValue("tradeNo").ToString();
                     }
-                    if (!(middata.IsSet("storeId")) || middata.GetValue("storeId").ToString() == "")
-                    { sStoreId = ""; }
-                    else
-                    {
-                        middata.GetValue("storeId").ToString();
-                    }
                     if (!(middata.IsSet("operAmt")) || middata.GetValue("operAmt").ToString() == "")
                     { sOperAmt = ""; }
                     else
                     {
                         sOperAmt = middata.GetValue("operAmt").ToString();
-                    }
-                    if (!(middata.IsSet("operUser")) || middata.GetValue("operUser").ToString() == "")
-                    { sOperUser = ""; }
-                    else
-                    {
-                        middata.GetValue("operUser").ToString();
                     }
 
                     string sCorrectFlagtemp = (middata.IsSet("correctFlag")) ? middata.GetValue("correctFlag").ToString() : "";
@@ -1018,7 +966,6 @@ namespace ZenriVel
                     JArray jaOper1;
                     JObject joMsg2;
                     joOper = new JObject();
-                    joMsg2 = new JObject();
                     joMsg2 = joMsg["couponInfo"].ToObject<JObject>();
                     joOper.Add("code", "0");
                     joOper.Add("message", "");
@@ -1088,7 +1035,6 @@ namespace ZenriVel
             retMsg = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:[券核销]");
             sBillNo = "";
             sCouponCodeList = "";
-            List<string> ListTmp = new List<string>();
             try
             {
                 JArray jaMsg = JArray.Parse(sparams);
@@ -1179,17 +1125,15 @@ namespace ZenriVel
         {
             string interfaceUrlConfig;
             string retMsg;
-            string rstValue = sparams;
 
             AllabexConfig config = new AllabexConfig();
 
             retMsg = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:[会员券列表]");
-            rstValue = sparams;
             try
             {
 
                 interfaceUrlConfig = config.memberUrl + "/coupon-service/api" + config.erpVersion + "/couponInfo";
-                interfaceUrlConfig = interfaceUrlConfig + "?cardNumber=" + rstValue + "&type=01&couponStatus=1";
+                interfaceUrlConfig = interfaceUrlConfig + "?cardNumber=" + sparams + "&type=01&couponStatus=1";
 
                 Global.log4.Debug("[会员券列表]参数:" + interfaceUrlConfig);
                 DateTime dtBegin = System.DateTime.Now;
@@ -1228,17 +1172,15 @@ namespace ZenriVel
         {
             string interfaceUrlConfig;
             string retMsg;
-            string sCouponCode;
 
             AllabexConfig config = new AllabexConfig();
 
             retMsg = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:[礼品卡信息查询]");
-            sCouponCode = sparams;
             try
             {
 
                 interfaceUrlConfig = config.memberUrl + "/sale-service/api" + config.erpVersion + "/giftCards";
-                interfaceUrlConfig = interfaceUrlConfig + "?cardNumber=" + sCouponCode;
+                interfaceUrlConfig = interfaceUrlConfig + "?cardNumber=" + sparams;
 
                 Global.log4.Debug("[礼品卡信息查询]参数:" + interfaceUrlConfig);
                 DateTime dtBegin = System.DateTime.Now;
@@ -1265,7 +1207,6 @@ namespace ZenriVel
                     JArray jaMsg;
 
                     joOper = new JObject();
-                    jaMsg = new JArray();
                     jaMsg = JArray.Parse(joMsg["data"].ToString());
                     joOper.Add("code", "0");
                     joOper.Add("message", jaMsg[0]["statusName"].ToString());
@@ -1335,7 +1276,6 @@ namespace ZenriVel
             Global.log4.Debug("[礼品卡支付]入参:" + sparams);
             try
             {
-                sprice = "";
                 JObject joMsg = JObject.Parse(sparams);
                 JArray jaMsg = JArray.Parse(joMsg["itemList"].ToString());
 
@@ -1359,8 +1299,7 @@ namespace ZenriVel
                     sCorrectFlag = (middata.IsSet("correctFlag")) ? middata.GetValue("correctFlag").ToString() : "";
                     if (sCorrectFlag == "") { sCorrectFlag = "0"; }
 
-                    string sSaleAmounttemp = Math.Abs(double.Parse(sOperAmt)).ToString("F2");
-                    sprice = sSaleAmounttemp;
+                    sprice = Math.Abs(double.Parse(sOperAmt)).ToString("F2");
 
                     if (sCorrectFlag.CompareTo("0") == 0)
                     {
