@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using System.Web.Script.Services;
 using System.Web.Services;
-using LitJson;
 using System.IO;
 using System.Text;
 using System.Data;
@@ -74,7 +73,6 @@ namespace ZenriVel
         public void MemberInfoQuery()
         {
             string sRet;
-            JsonData jdIn;          //输入Json
             MyData mydIn;
             string sInPara;         //会员查询参数
             string sInType;         //会员查询参数类型
@@ -88,7 +86,6 @@ namespace ZenriVel
 
             //系统异常
             sRet = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:" + "[会员资料查询]");
-            jdIn = new JsonData();
 
             try
             {
@@ -104,7 +101,6 @@ namespace ZenriVel
 
                 //读取参数
                 mydIn = new MyData();
-                MyConfig appConfig = new MyConfig();
                 mydIn.FromJsonStr(strServerContent);
 
                 //取出请求参数值
@@ -235,7 +231,6 @@ namespace ZenriVel
         public void MemberPointAdd()
         {
             string sRet;            //返回JSON
-            JsonData jdIn;          //输入Json
             MyData mydIn;           //积分查询对象类型
             
             string sCardNo;         //会员卡号
@@ -273,8 +268,6 @@ namespace ZenriVel
                 //读取参数
                 mydIn = new MyData();
                 mydIn.FromJsonStr(strServerContent);
-
-                MyConfig appConfig = new MyConfig();
 
                 if (!mydIn.IsSet("cardNo") || mydIn.GetValue("cardNo").ToString() == "")
                 {
@@ -342,7 +335,6 @@ namespace ZenriVel
                     sStoreId = mydIn.GetValue("storeId").ToString();
                 }
 
-                //COMMENT CardBillNo
                 if (!mydIn.IsSet("cardBillNo") || mydIn.GetValue("cardBillNo").ToString() == "")
                 {
                     sCardBillNo = "";
@@ -372,7 +364,6 @@ namespace ZenriVel
                     sUseType = mydIn.GetValue("useType").ToString();
                 }
 
-                //COMMENT OperUserNo
                 if (!mydIn.IsSet("operUser") || mydIn.GetValue("operUser").ToString() == "")
                 {
                     sOperUser = "99997";
@@ -478,7 +469,6 @@ namespace ZenriVel
         public void MemberPointReduce()
         {
             string sRet;            //返回JSON
-            JsonData jdIn;          //输入Json
             MyData mydIn;           //积分查询对象类型
 
             string sCardNo;         //会员卡号
@@ -516,9 +506,6 @@ namespace ZenriVel
                 mydIn = new MyData();
                 mydIn.FromJsonStr(strServerContent);
 
-                MyConfig appConfig = new MyConfig();
-
-                //COMMENT odooCardNo
                 if (!mydIn.IsSet("cardNo") || mydIn.GetValue("cardNo").ToString() == "")
                 {
                     //检查查询卡号是否为空
@@ -530,7 +517,6 @@ namespace ZenriVel
                     sCardNo = mydIn.GetValue("cardNo").ToString();
                 }
 
-                //COMMENT Channel
                 if (!mydIn.IsSet("channel") || mydIn.GetValue("channel").ToString() == "")
                 {
                     //检查查询参数是否为空
@@ -542,7 +528,6 @@ namespace ZenriVel
                     sChannel = mydIn.GetValue("channel").ToString();
                 }
 
-                //COMMENT Integral
                 if (!mydIn.IsSet("integral") || mydIn.GetValue("integral").ToString() == "")
                 {
                     //检查查询参数是否为空
@@ -554,7 +539,6 @@ namespace ZenriVel
                     sIntegral = mydIn.GetValue("integral").ToString();
                 }
 
-                //COMMENT PosNo
                 if (!mydIn.IsSet("posNo") || mydIn.GetValue("posNo").ToString() == "")
                 {
                     sPosNo = "011";
@@ -564,7 +548,6 @@ namespace ZenriVel
                     sPosNo = mydIn.GetValue("posNo").ToString();
                 }
 
-                //COMMENT TradeNo
                 if (!mydIn.IsSet("tradeNo") || mydIn.GetValue("tradeNo").ToString() == "")
                 {
                     sTradeNo = "";
@@ -574,7 +557,6 @@ namespace ZenriVel
                     sTradeNo = mydIn.GetValue("tradeNo").ToString();
                 }
 
-                //COMMENT StoreId
                 if (!mydIn.IsSet("storeId") || mydIn.GetValue("storeId").ToString() == "")
                 {
                     //暂时不检查储值参数
@@ -585,7 +567,6 @@ namespace ZenriVel
                     sStoreId = mydIn.GetValue("storeId").ToString();
                 }
 
-                //COMMENT CardBillNo
                 if (!mydIn.IsSet("cardBillNo") || mydIn.GetValue("cardBillNo").ToString() == "")
                 {
                     sCardBillNo = "";
@@ -595,7 +576,6 @@ namespace ZenriVel
                     sCardBillNo = mydIn.GetValue("cardBillNo").ToString();
                 }
 
-                //COMMENT CorrectFlag
                 if (!mydIn.IsSet("correctFlag") || mydIn.GetValue("correctFlag").ToString() == "")
                 {
                     sCorrectFlag = "0";
@@ -605,7 +585,6 @@ namespace ZenriVel
                     sCorrectFlag = mydIn.GetValue("correctFlag").ToString();
                 }
 
-                //COMMENT UseType
                 if (!mydIn.IsSet("useType") || mydIn.GetValue("useType").ToString() == "")
                 {
                     sUseType = "21";
@@ -615,17 +594,6 @@ namespace ZenriVel
                     sUseType = mydIn.GetValue("useType").ToString();
                 }
 
-                //COMMENT UseType
-                if (!mydIn.IsSet("useType") || mydIn.GetValue("useType").ToString() == "")
-                {
-                    sUseType = "21";
-                }
-                else
-                {
-                    sUseType = mydIn.GetValue("useType").ToString();
-                }
-
-                //COMMENT OperUserNo
                 if (!mydIn.IsSet("operUser") || mydIn.GetValue("operUser").ToString() == "")
                 {
                     sOperUser = "99997";
@@ -729,7 +697,6 @@ namespace ZenriVel
         public void MemberStoreQuery()
         {
             string sRet;
-            JsonData jdIn;          //输入Json
             MyData mydIn;
             string sInPara;         //会员查询参数
             string sInType;         //会员查询参数类型
@@ -740,7 +707,6 @@ namespace ZenriVel
 
             //系统异常
             sRet = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:" + "[会员储值查询]");
-            jdIn = new JsonData();
 
             try
             {
@@ -756,7 +722,6 @@ namespace ZenriVel
 
                 //读取参数
                 mydIn = new MyData();
-                MyConfig appConfig = new MyConfig();
                 mydIn.FromJsonStr(strServerContent);
 
                 //取出请求参数值
@@ -1272,7 +1237,6 @@ namespace ZenriVel
         public void MemberTodayMagCardCost()
         {
             string sRet;
-            JsonData jdIn;          //输入Json
             MyData mydIn;
             string sCardNo;         //储值卡号
             string sChanel;         //渠道编码
@@ -1282,7 +1246,6 @@ namespace ZenriVel
 
             //系统异常
             sRet = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:" + "[储值卡当天消费金额]");
-            jdIn = new JsonData();
 
             try
             {
@@ -1374,7 +1337,6 @@ namespace ZenriVel
         public void GetCouponList()
         {
             string sRet;
-            JsonData jdIn;          //输入Json
             MyData mydIn;
             string sCardNo;         //会员查询参数
             string sChanel;         //渠道编码
@@ -1384,7 +1346,6 @@ namespace ZenriVel
 
             //系统异常
             sRet = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:" + "[会员券列表]");
-            jdIn = new JsonData();
 
             try
             {
@@ -1478,7 +1439,6 @@ namespace ZenriVel
         public void CouponInfoQuery()
         {
             string sRet;
-            JsonData jdIn;          //输入Json
             MyData mydIn;
             string sCouponNo;       //券号
             string sChanel;         //渠道编码
@@ -1489,7 +1449,6 @@ namespace ZenriVel
 
             //系统异常
             sRet = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:" + "[查询券信息]");
-            jdIn = new JsonData();
             sPayType = "";
             try
             {
@@ -1603,7 +1562,6 @@ namespace ZenriVel
         public void CouponVerification()
         {
             string sRet;
-            JsonData jdIn;          //输入Json
             string sJsonCard;
             string strServerContent;
             JObject jobDePara;
@@ -1614,7 +1572,6 @@ namespace ZenriVel
 
             //系统异常
             sRet = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:" + "[券核销]");
-            jdIn = new JsonData();
 
             try
             {
@@ -1706,7 +1663,6 @@ namespace ZenriVel
         public void CashCouponsGenerate()
         {
             string sRet;
-            JsonData jdIn;          //输入Json
             string sJsonCard;
             string strServerContent;
             JObject jobDePara;
@@ -1717,7 +1673,6 @@ namespace ZenriVel
 
             //系统异常
             sRet = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:" + "[现金券生成]");
-            jdIn = new JsonData();
 
             try
             {
@@ -1802,7 +1757,6 @@ namespace ZenriVel
         public void CheckPayVerification()
         {
             string sRet;
-            JsonData jdIn;          //输入Json
             string strJsonCard;
             string strServerContent;
             JObject jobDePara;
@@ -1813,7 +1767,6 @@ namespace ZenriVel
 
             //系统异常
             sRet = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:" + "[校验类支付核销]");
-            jdIn = new JsonData();
 
             try
             {
@@ -1930,8 +1883,6 @@ namespace ZenriVel
                 mydIn = new MyData();
                 mydIn.FromJsonStr(strServerContent);
 
-                MyConfig appConfig = new MyConfig();
-
                 if (!mydIn.IsSet("cardNo") || mydIn.GetValue("cardNo").ToString() == "")
                 {
                     //检查查询卡号是否为空
@@ -2004,15 +1955,6 @@ namespace ZenriVel
                     sUseType = mydIn.GetValue("useType").ToString();
                 }
                 
-                if (!mydIn.IsSet("useType") || mydIn.GetValue("useType").ToString() == "")
-                {
-                    sUseType = "21";
-                }
-                else
-                {
-                    sUseType = mydIn.GetValue("useType").ToString();
-                }
-                
                 if (!mydIn.IsSet("operUser") || mydIn.GetValue("operUser").ToString() == "")
                 {
                     sOperUser = "99997";
@@ -2069,7 +2011,6 @@ namespace ZenriVel
         public void GiftCardQuery()
         {
             string sRet;
-            JsonData jdIn;          //输入Json
             MyData mydIn;
             string sCardNo;         //礼品卡号
             string sChanel;         //渠道编码
@@ -2079,7 +2020,6 @@ namespace ZenriVel
 
             //系统异常
             sRet = MyUtil.GetErrorStr("SYSTEM_ERROR", "系统异常:" + "[礼品卡信息查询]");
-            jdIn = new JsonData();
 
             try
             {
