@@ -49,7 +49,7 @@ namespace ZenriVel
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[会员服务版本信息]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -193,12 +193,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[会员资料查询]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[会员资料查询]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -436,7 +436,7 @@ namespace ZenriVel
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[会员积分增加]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -665,7 +665,7 @@ namespace ZenriVel
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[会员积分减少]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -788,12 +788,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[会员储值查询]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[会员储值查询]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -890,12 +890,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[会员储值退款]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[会员储值退款]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -992,12 +992,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[会员储值消费]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[会员储值消费]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -1095,12 +1095,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[会员储值充值]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[会员储值充值]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -1200,12 +1200,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[会员卡记录流水号]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[会员卡记录流水号]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -1300,12 +1300,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[储值卡当天消费金额]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[储值卡当天消费金额]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -1402,12 +1402,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[会员券列表]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[会员券列表]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -1525,12 +1525,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[查询券信息]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[查询券信息]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -1626,12 +1626,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[券核销]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[券核销]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -1720,12 +1720,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[校验类支付核销]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[校验类支付核销]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -1814,12 +1814,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[校验类支付核销]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[校验类支付核销]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -1980,7 +1980,7 @@ namespace ZenriVel
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[会员操作记录]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -2076,12 +2076,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[查询券信息]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[查询券信息]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally
@@ -2168,12 +2168,12 @@ namespace ZenriVel
             }
             catch (MyException clsE)
             {
-                sRet = MyUtil.GetErrorStr("-1", clsE.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", clsE.Message);
                 Global.log4.Error("[礼品卡支付]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             catch (Exception e)
             {
-                sRet = MyUtil.GetErrorStr("-1", e.Message.ToString());
+                sRet = MyUtil.GetErrorStr("-1", e.Message);
                 Global.log4.Error("[礼品卡支付]--返回结果:" + MyUtil.UnicodeToGB(sRet.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             finally

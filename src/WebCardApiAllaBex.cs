@@ -220,7 +220,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                rstValue = MyUtil.GetErrorStr("10", ex.Message.ToString());
+                rstValue = MyUtil.GetErrorStr("10", ex.Message);
                 Global.log4.Error("[会员资料查询]--返回结果:" + MyUtil.UnicodeToGB((rstValue.Replace("\n", "")
                     .Replace("\r", "")).Replace("%", "%%")));
                 return rstValue;
@@ -510,7 +510,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                rstValue = MyUtil.GetErrorStr("10", ex.Message.ToString());
+                rstValue = MyUtil.GetErrorStr("10", ex.Message);
                 Global.log4.Error("[会员储值查询]--返回结果:" + MyUtil.UnicodeToGB((rstValue.Replace("\n", "")
                     .Replace("\r", "")).Replace("%", "%%")));
                 return rstValue;
@@ -644,7 +644,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                sRetMsg = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                sRetMsg = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[会员储值消费]--返回结果:" + MyUtil.UnicodeToGB((sRetMsg.Replace("\n", "")
                     .Replace("\r", "")).Replace("%", "%%")));
                 return sRetMsg;
@@ -767,7 +767,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                sRetMsg = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                sRetMsg = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[会员储值退款]--返回结果:" + MyUtil.UnicodeToGB((sRetMsg.Replace("\n", "")
                     .Replace("\r", "")).Replace("%", "%%")));
                 return MyUtil.UnicodeToGB(sRetMsg);
@@ -904,7 +904,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                sRetMsg = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                sRetMsg = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[会员储值充值]--返回结果:" + MyUtil.UnicodeToGB((sRetMsg.Replace("\n", "")
                     .Replace("\r", "")).Replace("%", "%%")));
                 return MyUtil.UnicodeToGB(sRetMsg);
@@ -1012,7 +1012,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                retMsg = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                retMsg = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[券信息查询]--返回结果:" + MyUtil.UnicodeToGB((retMsg.Replace("\n", "")
                     .Replace("\r", "")).Replace("%", "%%")));
                 return retMsg;
@@ -1109,7 +1109,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                retMsg = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                retMsg = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[券核销]--返回结果:" + MyUtil.UnicodeToGB((retMsg.Replace("\n", "")
                     .Replace("\r", "")).Replace("%", "%%")));
                 return retMsg;
@@ -1156,7 +1156,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                retMsg = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                retMsg = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[会员券列表]--返回结果:" + MyUtil.UnicodeToGB((retMsg.Replace("\n", "")
                     .Replace("\r", "")).Replace("%", "%%")));
                 return retMsg;
@@ -1253,7 +1253,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                retMsg = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                retMsg = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[礼品卡信息查询]--返回结果:" + MyUtil.UnicodeToGB((retMsg.Replace("\n", "")
                     .Replace("\r", "")).Replace("%", "%%")));
                 return retMsg;
@@ -1385,7 +1385,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                sRetMsg = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                sRetMsg = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[礼品卡支付]--返回结果:" + MyUtil.UnicodeToGB((sRetMsg.Replace("\n", "")
                     .Replace("\r", "")).Replace("%", "%%")));
             }

@@ -356,7 +356,7 @@ namespace ZenriVel
             {
                 // Exceptions become code 10 with the raw message. Unlike the other returns, this
                 // one is not passed through UnicodeToGB.
-                responseStr = MyUtil.GetErrorStr("10", exp.Message.ToString());
+                responseStr = MyUtil.GetErrorStr("10", exp.Message);
                 // CR/LF are stripped so the entry stays on one log line, and "%" is doubled before
                 // logging.
                 Global.log4.Error("[会员积分操作]--返回结果:" + MyUtil.UnicodeToGB(responseStr.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
@@ -456,7 +456,7 @@ namespace ZenriVel
             }
             catch (Exception exp)
             {
-                responseStr = MyUtil.GetErrorStr("10", exp.Message.ToString());
+                responseStr = MyUtil.GetErrorStr("10", exp.Message);
                 Global.log4.Error("[积分支付]--返回结果:" + MyUtil.UnicodeToGB(responseStr.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
             }
             return responseStr;

@@ -189,7 +189,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                outInfos = MyUtil.GetErrorStr("-1",ex.Message.ToString());
+                outInfos = MyUtil.GetErrorStr("-1",ex.Message);
                 Global.log4.Error("[会员储值退款]--返回结果:" + MyUtil.UnicodeToGB(outInfos.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
                 return outInfos;
             }
@@ -273,7 +273,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                outInfos = MyUtil.GetErrorStr("-1",ex.Message.ToString());
+                outInfos = MyUtil.GetErrorStr("-1",ex.Message);
                 Global.log4.Error("[会员储值消费]--返回结果:" + MyUtil.UnicodeToGB(outInfos.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));               
                 return outInfos;
             }
@@ -301,7 +301,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                outInfos = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                outInfos = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[会员卡记录流水号]--返回结果:" + MyUtil.UnicodeToGB(outInfos.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
                 return outInfos;
             }
@@ -329,7 +329,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                outInfos = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                outInfos = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[当天消费金额]--返回结果:" + MyUtil.UnicodeToGB(outInfos.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
                 return outInfos;
             }
@@ -357,7 +357,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                outInfos = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                outInfos = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[查询券信息]--返回结果:" + MyUtil.UnicodeToGB(outInfos.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
                 return outInfos;
             }
@@ -385,7 +385,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                outInfos = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                outInfos = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[查询会员券信息]--返回结果:" + MyUtil.UnicodeToGB(outInfos.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
                 return outInfos;
             }
@@ -452,7 +452,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                outInfos = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                outInfos = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[券核销]--返回结果:" + MyUtil.UnicodeToGB(outInfos.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
                 return outInfos;
             }
@@ -546,7 +546,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                outInfos = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                outInfos = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[现金券生成]--返回结果:" + MyUtil.UnicodeToGB(outInfos.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
                 return outInfos;
             }
@@ -643,7 +643,7 @@ namespace ZenriVel
             }
             catch (Exception ex)
             {
-                outInfos = MyUtil.GetErrorStr("-1", ex.Message.ToString());
+                outInfos = MyUtil.GetErrorStr("-1", ex.Message);
                 Global.log4.Error("[校验类支付核销]--返回结果:" + MyUtil.UnicodeToGB(outInfos.Replace("\n", "").Replace("\r", "").Replace("%", "%%")));
                 return outInfos;
             }
