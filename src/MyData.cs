@@ -303,21 +303,21 @@ namespace ZenriVel
         /// <returns></returns>
         public String MakeSignSHA1(string signdata)
         {
-            String String;
+            String signStr;
             if (signdata == null || signdata == "")
             {
                 //转换为URL格式
-                String = ToUrl();
+                signStr = ToUrl();
             }
             else
             {
-                String = signdata;
+                signStr = signdata;
             }
             //签名步骤一：在string后加入KEY
-            String = String + "&appSecret=" + Global.myConfig.KEY;
+            signStr = signStr + "&appSecret=" + Global.myConfig.KEY;
 
             //签名步骤二：SHA1加密
-            return SHA1(String);
+            return SHA1(signStr);
         }
 
         /// <summary>
@@ -336,9 +336,7 @@ namespace ZenriVel
                 return false;
             }
 
-            String return_sign = sign;
-
-            if (MakeSignSHA1(signdata) == return_sign)
+            if (MakeSignSHA1(signdata) == sign)
             {
                 return true;
             }
@@ -358,21 +356,21 @@ namespace ZenriVel
         /// <returns></returns>
         public String MakeSignSHA256(string signdata)
         {
-            String String;
+            String signStr;
             if (signdata == null || signdata == "")
             {
                 //转换为URL格式
-                String = ToUrl();
+                signStr = ToUrl();
             }
             else
             {
-                String = signdata;
+                signStr = signdata;
             }
             //签名步骤一：在string后加入KEY
-            String = String + "&key=" + Global.myConfig.KEY;
+            signStr = signStr + "&key=" + Global.myConfig.KEY;
 
             //签名步骤二：SHA256加密
-            return SHA256(String);
+            return SHA256(signStr);
         }
 
         /// <summary>
@@ -391,9 +389,7 @@ namespace ZenriVel
                 return false;
             }
 
-            String return_sign = sign;
-
-            if (MakeSignSHA256(signdata) == return_sign)
+            if (MakeSignSHA256(signdata) == sign)
             {
                 return true;
             }
@@ -409,12 +405,12 @@ namespace ZenriVel
         public String MakeSignMD5(string strKey)
         {
             //转换为URL格式
-            String String = ToUrl();
+            String signStr = ToUrl();
             //签名步骤一：在string后加入KEY
 
-            String = String + "&appSecret=" + strKey;
+            signStr = signStr + "&appSecret=" + strKey;
             //签名步骤二：MD5加密
-            byte[] result = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(String));
+            byte[] result = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(signStr));
             StringBuilder builder = new StringBuilder();
             for (int i = 0; i < result.Length; i++)
             {
