@@ -182,7 +182,7 @@ namespace ZenriVel
         /// <param name="date1">"2011/5/1 1:32:49"</param>
         /// <param name="date2"></param>
         /// <returns></returns>
-        public static int CompanyDate(string date1, string date2)
+        public static int CompareDate(string date1, string date2)
         {
             var s1 = Convert.ToDateTime(date1);//前者
             var s2 = Convert.ToDateTime(date2);//后者
