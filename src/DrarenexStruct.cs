@@ -178,7 +178,7 @@ namespace ZenriVel
 
             public void BytesToStruct(byte[] bData)
             {
-                string resp = Encoding.UTF8.GetString((bData));
+                string resp = Encoding.UTF8.GetString(bData);
                 Length = resp.Substring(0, 4);
                 RequstType = resp.Substring(4, 2);
                 Result = resp.Substring(6, 1);
@@ -322,8 +322,7 @@ namespace ZenriVel
 
             public void BytesToStruct(byte[] bData)
             {
-                byte[] total = new byte[78];
-                total = bData.Take(78).ToArray();
+                byte[] total = bData.Take(78).ToArray();
                 string resp = Encoding.UTF8.GetString(total);
                 Length = resp.Substring(0, 4);
                 RequstType = resp.Substring(4, 2);

@@ -82,12 +82,8 @@ namespace ZenriVel
                 socketSender.Close();
             }
 
-            //创建一个byte类型的astr数组，存放数据 ，并返回数据
-            byte[] astr = new byte[astrLen];
-
-            // 返回的结构体
-            astr = cByte.Take(astrLen).ToArray();
-            return astr;
+            // 返回收到的数据
+            return cByte.Take(astrLen).ToArray();
         }
     }
 }
